@@ -675,7 +675,7 @@ namespace TelriRia
         /// </summary>
         private void apiRequest(String reqname, Dictionary<String, String> param)
         {
-            if (m_webSocket.IsConnected == false)
+            if (!isWebSocketConnected())
                 return;
                     
             Log.getLoggerInstance().logMsg(BTBCOLLogLevel.BTBCOL_DEBUG, GetType().Name,
