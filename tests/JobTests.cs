@@ -95,11 +95,21 @@ namespace TelriRia.Tests
             m_client.stop();
         }
 
+        /// <summary>
+        /// The caches are written on the websocket thread without a lock, so a read that meets a
+        /// write in progress counts as not yet.
+        /// </summary>
         public static bool waitUntil(Func<bool> condition)
         {
-            for (int i = 0; i < 150 && !condition(); i++)
+            for (int i = 0; i < 150 && !holds(condition); i++)
                 Thread.Sleep(100);
             return condition();
+        }
+
+        private static bool holds(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (Exception) { return false; }
         }
 
         private TelriRiaWrapper connect(string uuid, bool gateway = false, object observer = null)
