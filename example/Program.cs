@@ -54,8 +54,6 @@ namespace Example
                     Console.WriteLine("=> " + ex.InnerException.GetType().Name + ": " + ex.InnerException.Message);
                 }
             }
-            // The wrapper's polling thread never ends by itself.
-            Environment.Exit(0);
         }
     }
 }

@@ -132,6 +132,8 @@ namespace TelriRia
             // Runs startConnection on its own thread so the two-second polling and the blocking
             // HTTP registration stay off the caller's thread.
             m_communicatorThread = new Thread(new ThreadStart(startConnection));
+            // A background thread, so the polling loop does not keep the host process alive.
+            m_communicatorThread.IsBackground = true;
             m_communicatorThread.Start();
         }
 
@@ -264,6 +266,7 @@ namespace TelriRia
                 request.ContentLength = postData.Length;
                 Stream stream = request.GetRequestStream();
                 stream.Write(postData, 0, postData.Length);
+                stream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 string strResponse;
                 using (var sr = new StreamReader(response.GetResponseStream()))
@@ -279,6 +282,8 @@ namespace TelriRia
                         // Step 2 : tell the client about a webSocket
                         startChannel();
                     }
+                    else
+                        cleanUpConnection();
                 }
             }
             catch (Exception ex)

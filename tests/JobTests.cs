@@ -139,7 +139,10 @@ namespace TelriRia.Tests
         [Fact]
         public void RegistersAndOpensTheChannel()
         {
-            connect("uuid-1");
+            TelriRiaWrapper wrapper = connect("uuid-1");
+            // The polling thread must not keep the host process alive.
+            var thread = typeof(TelriRiaWrapper).GetField("m_communicatorThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(((Thread)thread.GetValue(wrapper)).IsBackground);
             Assert.Equal(1, m_client.count("\"uuid\":\"uuid-1\",\"version\":\"1.2\",\"localized_strings\":{\"en\":{\"name\":\"TelriRia Outlook Add-in\""));
             Assert.True(waitUntil(() => m_client.count("registration accepted: true") == 1));
         }
@@ -209,6 +212,8 @@ namespace TelriRia.Tests
         [Fact]
         public void StartCommunicationReachesTheClient()
         {
+            // With no websocket yet, a command sends nothing and does not throw.
+            new TelriRiaWrapper("uuid-1", false, null).commIM("alice@example.com");
             TelriRiaWrapper wrapper = connect("uuid-1");
             // ApplicationData, which gives the client's process id, comes before the contacts.
             Assert.True(waitUntil(() => wrapper.getContactId("bob@im.example.com") == 2));
