@@ -25,7 +25,7 @@ namespace TelriRia
 {
     /// <summary>
     /// Connection state, session id and caches are written from the polling thread, websocket
-    /// callbacks and public callers without shared locking in the shown code, so a change to one
+    /// callbacks and public callers without shared locking, so a change to one
     /// path should be checked against the others.
     /// </summary>
     public class TelriRiaWrapper
@@ -221,14 +221,14 @@ namespace TelriRia
         }
 
         /// <summary>
-        /// Returns the base address for HTTP calls, or for the websocket when isWindowSocket is
+        /// Returns the base address for HTTP calls, or for the websocket when isWebSocket is
         /// true. The scheme (http/ws or https/wss) and the port both follow m_bUsingSsl, so the
         /// secure and plain forms never mix.
         /// </summary>
-        private string createDefaultUrlforRequest(bool isWindowSocket = false)
+        private string createDefaultUrlforRequest(bool isWebSocket = false)
         {
             string strUrl = "localhost.ucclient.net:" + (m_bUsingSsl ? "5506" : "5505");
-            if (isWindowSocket)
+            if (isWebSocket)
                 return (m_bUsingSsl ? "wss" : "ws") + "://" + strUrl;
             else
                 return (m_bUsingSsl ? "https" : "http") + "://" + strUrl;
@@ -274,9 +274,9 @@ namespace TelriRia
                     strResponse = sr.ReadToEnd();
                     // Parse the session id
                     Regex sessionIDRegEx = new Regex("[0-9a-f]{8}-?[0-9a-f]{4}-?4[0-9a-f]{3}-?[89ab][0-9a-f]{3}-?[0-9a-f]{12}", RegexOptions.IgnoreCase);
-                    if (sessionIDRegEx.IsMatch((string)strResponse))
+                    if (sessionIDRegEx.IsMatch(strResponse))
                     {
-                        m_strSessionId = sessionIDRegEx.Match((string)strResponse).ToString();
+                        m_strSessionId = sessionIDRegEx.Match(strResponse).ToString();
                         Log.getLoggerInstance().logMsg(BTBCOLLogLevel.BTBCOL_TRACE, GetType().Name,
                                                         MethodBase.GetCurrentMethod().Name, "Got session id");
                         // Step 2 : tell the client about a webSocket
