@@ -66,7 +66,7 @@ namespace TelriRia.Tests
             Assert.Equal(1, wrapper.getContactId("a@example.com"));
             Assert.Equal(1, wrapper.getContactId("a@im.example.com"));
             Assert.Equal(2, wrapper.getContactId("b@im.example.com"));
-            Assert.Equal(4, wrapper.getCommunicationCapabilities("b@im.example.com"));
+            Assert.Equal((int)eMELMEFENCommunicationType.melmefenTypeVoIP, wrapper.getCommunicationCapabilities("b@im.example.com"));
             Assert.Equal(-1, wrapper.getContactId("Nobody"));
             Assert.Equal(0, wrapper.getCommunicationCapabilities("unknown@example.com"));
 

@@ -32,7 +32,7 @@ namespace TelriRia.Tests
             m_process = Process.Start(info);
             m_process.OutputDataReceived += (sender, e) => { lock (m_lines) if (e.Data != null) m_lines.Add(e.Data); };
             m_process.BeginOutputReadLine();
-            Assert.True(JobTests.waitUntil(() => count("listening on port 5505") == 1));
+            Assert.True(ClientTests.waitUntil(() => count("listening on port 5505") == 1));
         }
 
         public void stop()
@@ -75,15 +75,15 @@ namespace TelriRia.Tests
     }
 
     /// <summary>
-    /// One test a job, each through the real wrapper against the client stand-in on port 5505;
+    /// Each test runs the real wrapper against the client stand-in on port 5505;
     /// the tests of this class run one after another.
     /// </summary>
-    public class JobTests : IDisposable
+    public class ClientTests : IDisposable
     {
         private readonly ClientProcess m_client = new ClientProcess();
         private readonly List<TelriRiaWrapper> m_wrappers = new List<TelriRiaWrapper>();
 
-        public JobTests()
+        public ClientTests()
         {
             m_client.start();
         }
